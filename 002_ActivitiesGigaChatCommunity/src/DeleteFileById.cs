@@ -82,7 +82,7 @@ namespace Activities.GigaChatCommunity
                 new MediaTypeWithQualityHeaderValue("application/json"));
             
             // Формирование URL
-            string url = $"https://gigachat.devices.sberbank.ru/api/v1/files/{Uri.EscapeDataString(FileId)}/delete";
+            string url = $"{Settings.ApiUrl}/files/{Uri.EscapeDataString(FileId)}/delete";
             
             // Создаем HTTP POST-запрос
             var response = httpClient.PostAsync(

@@ -65,7 +65,7 @@ namespace Activities.GigaChatCommunity
             
             // Создаем HTTP GET-запрос
             var response = httpClient.GetAsync(
-                $"https://gigachat.devices.sberbank.ru/api/v1/files" // URL API
+                $"{Settings.ApiUrl}/files" // URL API
             ).GetAwaiter().GetResult();
             
             // Any non-success status throws here and leaves Response unchanged; Execute turns it

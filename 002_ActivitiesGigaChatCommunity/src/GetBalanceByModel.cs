@@ -93,7 +93,7 @@ namespace Activities.GigaChatCommunity
 
             // Создаем HTTP GET-запрос
             var response = httpClient.GetAsync(
-                $"https://gigachat.devices.sberbank.ru/api/v1/balance" // URL API
+                $"{Settings.ApiUrl}/balance" // URL API
             ).GetAwaiter().GetResult();
             
             response.EnsureSuccessStatusCode();

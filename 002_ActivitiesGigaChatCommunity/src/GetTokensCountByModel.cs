@@ -152,7 +152,7 @@ namespace Activities.GigaChatCommunity
                 "application/json");
 
             var response = httpClient.PostAsync(
-                "https://gigachat.devices.sberbank.ru/api/v1/tokens/count",
+                $"{Settings.ApiUrl}/tokens/count",
                 content).GetAwaiter().GetResult();
 
             // Non-success statuses are reported by code and reason phrase instead of throwing; the

@@ -288,7 +288,7 @@ namespace Activities.GigaChatCommunity
         private HttpResponseMessage SendRequest(HttpClient client, ChatRequest request)
         {
             // The camel-case policy names the request properties that carry no attribute.
-            // Attachments keeps its explicit name, and null values are dropped, so a message
+            // MaxTokens and Attachments keep their explicit names, and null values are dropped, so a message
             // without attachments has no attachments key at all.
             var json = JsonSerializer.Serialize(request, new JsonSerializerOptions
             {
@@ -299,7 +299,7 @@ namespace Activities.GigaChatCommunity
             // Task.Result wraps transport failures in AggregateException, so Error then starts
             // with that wrapper's message rather than the inner one.
             return client.PostAsync(
-                $"https://gigachat.devices.sberbank.ru/api/v1/chat/completions",
+                $"{Settings.ApiUrl}/chat/completions",
                 new StringContent(json, Encoding.UTF8, "application/json")
             ).Result;
         }
@@ -312,6 +312,7 @@ namespace Activities.GigaChatCommunity
         {
             public string Model { get; set; } = "";
             public double Temperature { get; set; }
+            [JsonPropertyName("max_tokens")]
             public int MaxTokens { get; set; }
             public List<ChatMessage> Messages { get; set; } = new();
         }

@@ -152,9 +152,9 @@ namespace Activities.GigaChatCommunity
 
             // Установка заголовков для запроса
             httpClient.DefaultRequestHeaders.Add("RqUID", rquid);
-            // The unwrapped authorization key goes into the Authorization header as given, under
-            // the Bearer scheme.
-            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", secret);
+            // The authorization key is Base64 of the client id and secret, so it goes into the
+            // Authorization header as given, under the Basic scheme.
+            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", secret);
 
             // Содержимое тела POST-запроса
             var requestBody = new FormUrlEncodedContent(new[]
@@ -168,7 +168,7 @@ namespace Activities.GigaChatCommunity
             try
             {
                 // Выполнение POST-запроса
-                var response =  httpClient.PostAsync("https://ngw.devices.sberbank.ru:9443/api/v2/oauth", requestBody).GetAwaiter().GetResult();
+                var response =  httpClient.PostAsync(Settings.AuthUrl, requestBody).GetAwaiter().GetResult();
 
                 if (response.IsSuccessStatusCode)
                 {

@@ -108,12 +108,12 @@ namespace Activities.GigaChatCommunity
                         // Add the file
                         var fileBytes = File.ReadAllBytes(path);
                         var file = new ByteArrayContent(fileBytes);
-                        // The extension is left out of the file name sent. The file type reaches
-                        // the service only through the Content-Type set below.
+                        // The file name is sent with its extension; the Content-Type set below
+                        // also tells the file type.
                         file.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data")
                         {
                             Name = "\"file\"",
-                            FileName = "\""+System.IO.Path.GetFileNameWithoutExtension(path)+"\""
+                            FileName = "\""+System.IO.Path.GetFileName(path)+"\""
                         };
                         // An extension not in MimeTypes throws NotSupportedException after the
                         // whole file has been read but before anything is sent. The catch block
@@ -127,7 +127,7 @@ namespace Activities.GigaChatCommunity
                         var contentType = content.Headers.ContentType.Parameters.FirstOrDefault(p => p.Name == "boundary");
                         contentType.Value = contentType.Value.Replace("\"", string.Empty);
                         // Send the request
-                        HttpResponseMessage response = httpClient.PostAsync("https://gigachat.devices.sberbank.ru/api/v1/files", content).Result;
+                        HttpResponseMessage response = httpClient.PostAsync($"{Settings.ApiUrl}/files", content).Result;
 
                         // Get the response content
                         string responseContent = response.Content.ReadAsStringAsync().Result;
