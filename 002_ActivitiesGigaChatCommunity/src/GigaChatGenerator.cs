@@ -288,8 +288,8 @@ namespace Activities.GigaChatCommunity
         private HttpResponseMessage SendRequest(HttpClient client, ChatRequest request)
         {
             // The camel-case policy names the request properties that carry no attribute.
-            // MaxTokens and Attachments keep their explicit names, and null values are dropped, so a message
-            // without attachments has no attachments key at all.
+            // MaxTokens and Attachments keep their explicit names, and null values are dropped, so
+            // a message without attachments has no attachments key at all.
             var json = JsonSerializer.Serialize(request, new JsonSerializerOptions
             {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
