@@ -107,7 +107,8 @@ namespace GigaChatServer
                 var finishReason = "stop";
                 if (request.MaxTokens < words.Count)
                 {
-                    content = request.MaxTokens > 0 ? content.Substring(0, words[request.MaxTokens.Value - 1].Index + words[request.MaxTokens.Value - 1].Length) : "";
+                    var last = request.MaxTokens > 0 ? words[request.MaxTokens.Value - 1] : null;
+                    content = last == null ? "" : content.Substring(0, last.Index + last.Length);
                     finishReason = "length";
                 }
 

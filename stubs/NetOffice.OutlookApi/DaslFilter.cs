@@ -67,7 +67,7 @@ namespace NetOffice.OutlookApi
         /// </summary>
         private static (Func<MailItem, IComparable> read, Func<string, IComparable> parse) Property(string name)
         {
-            Func<string, IComparable> text = value => value.ToLowerInvariant();
+            Func<string, IComparable> text = Lower;
             return name.ToLowerInvariant() switch
             {
                 "urn:schemas:httpmail:subject" => (mail => Lower(mail.Subject), text),
