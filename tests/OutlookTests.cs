@@ -39,9 +39,9 @@ namespace Activities.Tests
         }
 
         [Fact]
-        public void GetOutlookMails_with_the_default_filter_finds_the_matching_unread_mail()
+        public void GetOutlookMails_with_the_default_filter_finds_the_unread_mails_of_the_Inbox()
         {
-            Assert.Equal(new[] { "SAMPLE DAY: итоги месяца" }, Subjects());
+            Assert.Equal(new[] { "SAMPLE DAY: итоги месяца", "Отчёт за ноябрь" }, Subjects());
         }
 
         [Fact]

@@ -59,7 +59,7 @@ namespace Activities.OutlookCommunity
                 "• По дате: \"urn:schemas:httpmail:datereceived\" > '2024-01-01'" + "\n" +
                 "• По типу элемента (только письма): \"http://schemas.microsoft.com/mapi/proptag/0x001A001F\" = 'IPM.Note'" + "\n" +
                 "Если нужно найти все письма, тогда оставьте поле фильтров пустым.")]
-        public String Filter { get; set; } = $"@SQL=\\\"urn:schemas:httpmail:subject\\\" LIKE '%SAMPLE DAY%' AND \\\"http://schemas.microsoft.com/mapi/proptag/0x5D01001F\\\" = 'info@sender.example' AND \\\"urn:schemas:httpmail:textdescription\\\" LIKE '%До встречи в следующем месяце!%' AND \\\"http://schemas.microsoft.com/mapi/proptag/0x001A001F\\\" = 'IPM.Note'";
+        public String Filter { get; set; } = "";
 
         [ScreenName("Сначала новые:")]
         [Description("☑ Да - сортировка по убыванию даты (новые письма в начале)"+"\n"+"☐ Нет - сортировка по возрастанию даты (старые письма в начале)")]
@@ -273,7 +273,7 @@ namespace Activities.OutlookCommunity
             try
             {
                 Accounts = new List<string>();
-                var outlook = new Application();
+                using var outlook = new Application();
                 var ns = outlook.GetNamespace("MAPI");
                 
                 foreach (Account account in ns.Accounts)
@@ -346,7 +346,7 @@ namespace Activities.OutlookCommunity
             
             try
             {
-                var outlook = new Application();
+                using var outlook = new Application();
                 ProcessAccounts(outlook.Session.Accounts);
             }
             catch (Exception ex)

@@ -107,6 +107,7 @@ namespace Activities.GigaChatCommunity
         {
             try
             {
+                Error = null;
                 // A null result means a failure already described in Error; it becomes 0.
                 TokensCount = GetTokensCount() ?? 0;
                 // A total of 0 also counts as failure, for example with an empty Input list. Text

@@ -168,6 +168,7 @@ namespace Activities.GigaChatCommunity
         {
             try
             {
+                Response = default;
                 ValidateInputs();
                 // Validation runs first, so a blank user prompt fails without any network call.
                 var response = SendChatRequest();
@@ -180,8 +181,8 @@ namespace Activities.GigaChatCommunity
             }
             catch (Exception ex)
             {
-                // Appends. Response is not reset here, so if it was stored before the failure, it
-                // still holds the service reply for diagnosis.
+                // Appends. Response is reset only at the start of the run, so if this run stored it
+                // before the failure, it still holds the service reply for diagnosis.
                 Error += $"{ex.Message}\n{ex.StackTrace}";
                 // Outputs are cleared so a failed run never shows an answer left over from an
                 // earlier run of the same instance.
@@ -227,9 +228,8 @@ namespace Activities.GigaChatCommunity
                 Messages = BuildMessages()
             };
 
-            // The status code is not inspected. An error reply is parsed like a success and kept
-            // in Response; if it lacks choices and usage, Content ends up null and TotalTokens
-            // zero.
+            // An error reply is parsed and kept in Response, then its status throws, so the
+            // failure lands in Error.
             var response = SendRequest(httpClient, request);
             
             var responseJson = response.Content.ReadAsStringAsync().Result;
@@ -237,6 +237,7 @@ namespace Activities.GigaChatCommunity
             // Stored before the typed parse, so the raw reply survives even if deserialization
             // below fails. A non-JSON body throws here instead.
             Response = JsonDocument.Parse(responseJson).RootElement.Clone();
+            response.EnsureSuccessStatusCode();
             
             // Keys are matched through the JsonPropertyName attributes on the response classes,
             // because the default options compare names case-sensitively.

@@ -66,8 +66,8 @@ namespace Activities.GigaChatCommunity
 
         /// <summary>
         /// Reads the file fully into memory and posts purpose "general" plus the file as multipart
-        /// form data. It blocks on .Result. FileId is set only when the reply's root object has an
-        /// "id".
+        /// form data. It blocks on .Result. FileId is set only when the reply succeeds and its root
+        /// object has an "id".
         /// </summary>
         public override void Execute(int? optionID)
         {
@@ -134,6 +134,8 @@ namespace Activities.GigaChatCommunity
                         // The reply is parsed whatever the HTTP status. A non-JSON body throws.
                         // Clone keeps Response usable independently of the parsed document.
                         Response = JsonDocument.Parse(responseContent).RootElement.Clone();
+                        // An error status then throws, so it lands in Error and FileId is not set.
+                        response.EnsureSuccessStatusCode();
 
                         // Получение ID файла
                         if (Response.TryGetProperty("id", out var id)) FileId = id.GetString();

@@ -12,11 +12,11 @@ namespace NetOffice.OutlookApi
             RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// Clauses are joined by AND; a backslash before a double quote reads as the quote alone.
+        /// Clauses are joined by AND.
         /// </summary>
         public static Func<MailItem, bool> Parse(string filter)
         {
-            var text = filter.Replace("\\\"", "\"");
+            var text = filter;
             if (text.StartsWith("@SQL=", StringComparison.OrdinalIgnoreCase))
                 text = text.Substring("@SQL=".Length);
 
