@@ -186,7 +186,6 @@ namespace Activities.GigaChatCommunity
                     var token = JsonSerializer.Deserialize<TokenResponse>(jsonResponse, options);
                     if (token != null)
                     {
-                        token.AccessToken = token.AccessToken;
                         // expires_at is read as Unix milliseconds and converted to the host's
                         // local time, so ExpiresAt depends on the robot machine's time zone. For
                         // example, two values 1 800 000 apart are 30 minutes apart.
@@ -217,13 +216,13 @@ namespace Activities.GigaChatCommunity
         private System.Security.SecureString ConvertToSecureString(string input)
         {
             // Characters are copied one by one; an empty token gives an empty SecureString.
-            System.Security.SecureString securePlayerName = new System.Security.SecureString();
+            System.Security.SecureString secureToken = new System.Security.SecureString();
             foreach (char c in input)
-                securePlayerName.AppendChar(c);
+                secureToken.AppendChar(c);
             // Made read-only after filling, so consumers of AccessToken cannot append to it or
             // clear it.
-            securePlayerName.MakeReadOnly();
-            return securePlayerName;
+            secureToken.MakeReadOnly();
+            return secureToken;
         }
     }
 }
