@@ -110,14 +110,14 @@ namespace Activities.GigaChatCommunity
             var balances = root.GetProperty("balance").EnumerateArray();
             foreach (var balance in balances)
             {
-                var USAGE = balance.GetProperty("usage");
+                var usage = balance.GetProperty("usage");
                 // Ordinal, case-sensitive comparison. The first matching entry wins and later
                 // duplicates are ignored.
-                if (USAGE.GetString() == model)
+                if (usage.GetString() == model)
                 {
-                    var Value = balance.GetProperty("value");
+                    var value = balance.GetProperty("value");
                     // Throws if value is not an integer or lies outside the Int32 range.
-                    return Value.GetInt32();
+                    return value.GetInt32();
                 }
             }
             // Reached when no entry matches, including when the balance array is empty.
