@@ -76,9 +76,9 @@ namespace Activities.GigaChatCommunity
                 //find full path if relative
                 string path = System.IO.Path.GetFullPath(FilePath);
                 //unsecure token
-                var way = new System.Net.NetworkCredential(string.Empty, AccessToken);
+                var credential = new System.Net.NetworkCredential(string.Empty, AccessToken);
                 // Decrypt the token
-                string plainToken = way.Password;
+                string plainToken = credential.Password;
                 // Create an instance of HttpClient
                 using (HttpClient httpClient = new HttpClient())
                 {
@@ -90,8 +90,6 @@ namespace Activities.GigaChatCommunity
 
                     // Define the boundary
                     string boundary = Guid.NewGuid().ToString().Replace("-", "");
-                    var multipartContentMediaType = new MediaTypeHeaderValue("multipart/form-data");
-                    multipartContentMediaType.Parameters.Add(new NameValueHeaderValue("boundary", boundary));
 
                     // Create the multipart content
                     using (MultipartFormDataContent content = new MultipartFormDataContent(boundary))
@@ -124,8 +122,8 @@ namespace Activities.GigaChatCommunity
                         // MultipartFormDataContent writes the boundary parameter in quotes. The
                         // boundary is 32 hex characters, so stripping the quotes still leaves a
                         // valid Content-Type header.
-                        var contentType = content.Headers.ContentType.Parameters.FirstOrDefault(p => p.Name == "boundary");
-                        contentType.Value = contentType.Value.Replace("\"", string.Empty);
+                        var boundaryParameter = content.Headers.ContentType.Parameters.FirstOrDefault(p => p.Name == "boundary");
+                        boundaryParameter.Value = boundaryParameter.Value.Replace("\"", string.Empty);
                         // Send the request
                         HttpResponseMessage response = httpClient.PostAsync($"{Settings.ApiUrl}/files", content).Result;
 
